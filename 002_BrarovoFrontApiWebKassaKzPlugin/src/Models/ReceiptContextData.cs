@@ -1,0 +1,219 @@
+using Brarovo.Front.Api.WebKassaKzPlugin.Models.Dto;
+
+namespace Brarovo.Front.Api.WebKassaKzPlugin.Models
+{
+    /// <summary>
+    /// Данные кассы/реквизитов для печати чека (секции 2, 3.1, 3.3, 4) — из ZXReport или Check.
+    /// </summary>
+    internal sealed class ReceiptContextData
+    {
+        public string TaxPayerName { get; set; }
+
+        public string TaxPayerIn { get; set; }
+
+        /// <summary>
+        /// ҚҚС Сериясы/НДС Серия ... №...
+        /// </summary>
+        public string VatSeriesNumberLine { get; set; }
+
+        public string UniqueNumber { get; set; }
+
+        public string RegistrationNumber { get; set; }
+
+        public string IdentityNumber { get; set; }
+
+        public string Address { get; set; }
+
+        public string AddressKz { get; set; }
+
+        public string OfdNameRu { get; set; }
+
+        public string OfdNameKz { get; set; }
+
+        public string OfdHost { get; set; }
+
+        public int? LastShiftNumber { get; set; }
+
+        public string LastEmployeeName { get; set; }
+
+        /// <summary>
+        /// Only non-blank strings and a non-null shift number overwrite; a null or blank value in
+        /// the patch keeps the current one. Example: current TaxPayerName "A", patch "  " → still
+        /// "A". Merging can therefore never clear a field. A null patch changes nothing.
+        /// </summary>
+        public void MergeFrom(ReceiptContextData patch)
+        {
+            if (patch == null)
+            {
+                return;
+            }
+
+            if (!string.IsNullOrWhiteSpace(patch.TaxPayerName))
+            {
+                TaxPayerName = patch.TaxPayerName;
+            }
+
+            if (!string.IsNullOrWhiteSpace(patch.TaxPayerIn))
+            {
+                TaxPayerIn = patch.TaxPayerIn;
+            }
+
+            if (!string.IsNullOrWhiteSpace(patch.VatSeriesNumberLine))
+            {
+                VatSeriesNumberLine = patch.VatSeriesNumberLine;
+            }
+
+            if (!string.IsNullOrWhiteSpace(patch.UniqueNumber))
+            {
+                UniqueNumber = patch.UniqueNumber;
+            }
+
+            if (!string.IsNullOrWhiteSpace(patch.RegistrationNumber))
+            {
+                RegistrationNumber = patch.RegistrationNumber;
+            }
+
+            if (!string.IsNullOrWhiteSpace(patch.IdentityNumber))
+            {
+                IdentityNumber = patch.IdentityNumber;
+            }
+
+            if (!string.IsNullOrWhiteSpace(patch.Address))
+            {
+                Address = patch.Address;
+            }
+
+            if (!string.IsNullOrWhiteSpace(patch.AddressKz))
+            {
+                AddressKz = patch.AddressKz;
+            }
+
+            if (!string.IsNullOrWhiteSpace(patch.OfdNameRu))
+            {
+                OfdNameRu = patch.OfdNameRu;
+            }
+
+            if (!string.IsNullOrWhiteSpace(patch.OfdNameKz))
+            {
+                OfdNameKz = patch.OfdNameKz;
+            }
+
+            if (!string.IsNullOrWhiteSpace(patch.OfdHost))
+            {
+                OfdHost = patch.OfdHost;
+            }
+
+            if (!string.IsNullOrWhiteSpace(patch.LastEmployeeName))
+            {
+                LastEmployeeName = patch.LastEmployeeName;
+            }
+
+            if (patch.LastShiftNumber.HasValue)
+            {
+                LastShiftNumber = patch.LastShiftNumber;
+            }
+        }
+
+        public static ReceiptContextData FromCheckResponse(CheckResponse response)
+        {
+            // Offline-mode responses yield null, and MergeFrom ignores null, so they never
+            // overwrite cached details.
+            if (response == null || response.CashboxOfflineMode)
+            {
+                return null;
+            }
+
+            var ctx = new ReceiptContextData();
+            // Organization, Cashbox and Ofd are each optional. Fields from a missing section stay
+            // null, and merging then skips them.
+            if (response.Organization != null)
+            {
+                ctx.TaxPayerName = response.Organization.TaxPayerName;
+                ctx.TaxPayerIn = response.Organization.TaxPayerIn;
+            }
+
+            var cb = response.Cashbox;
+            if (cb != null)
+            {
+                ctx.UniqueNumber = cb.UniqueNumber;
+                ctx.RegistrationNumber = cb.RegistrationNumber;
+                ctx.IdentityNumber = cb.IdentityNumber;
+                ctx.Address = cb.Address;
+                ctx.AddressKz = cb.AddressKz;
+                if (cb.Ofd != null)
+                {
+                    ctx.OfdNameRu = cb.Ofd.Name;
+                    ctx.OfdNameKz = cb.Ofd.NameKz;
+                    ctx.OfdHost = cb.Ofd.Host;
+                }
+            }
+
+            // A shift number of zero or less counts as absent and stays null.
+            if (response.ShiftNumber > 0)
+            {
+                ctx.LastShiftNumber = response.ShiftNumber;
+            }
+
+            if (!string.IsNullOrWhiteSpace(response.EmployeeName))
+            {
+                ctx.LastEmployeeName = response.EmployeeName;
+            }
+
+            return ctx;
+        }
+
+        public static ReceiptContextData FromXReport(ZXReportResponse x)
+        {
+            if (x == null)
+            {
+                return null;
+            }
+
+            var ctx = new ReceiptContextData
+            {
+                TaxPayerName = x.TaxPayerName,
+                TaxPayerIn = x.TaxPayerIN
+            };
+
+            // The line is built only for VAT payers with at least a series or a number; the
+            // missing part becomes empty. Example: series "123", number null → "ҚҚС Сериясы/НДС
+            // Серия 123 №". FromCheckResponse never sets this field, so merges from Check keep the
+            // value taken from here.
+            if (x.TaxPayerVAT)
+            {
+                if (!string.IsNullOrWhiteSpace(x.TaxPayerVATSeria)
+                    || !string.IsNullOrWhiteSpace(x.TaxPayerVATNumber))
+                {
+                    var ser = x.TaxPayerVATSeria ?? string.Empty;
+                    var num = x.TaxPayerVATNumber ?? string.Empty;
+                    ctx.VatSeriesNumberLine = "ҚҚС Сериясы/НДС Серия " + ser
+                                              + " №" + num;
+                }
+            }
+
+            // These fill the same fields that FromCheckResponse takes from Cashbox. Address and
+            // AddressKz are not set here, so they come only from Check.
+            ctx.UniqueNumber = x.CashboxSN;
+            ctx.RegistrationNumber = x.CashboxRN;
+            ctx.IdentityNumber = x.CashboxIN;
+            if (x.ShiftNumber > 0)
+            {
+                ctx.LastShiftNumber = x.ShiftNumber;
+            }
+
+            if (!string.IsNullOrWhiteSpace(x.CashierName))
+            {
+                ctx.LastEmployeeName = x.CashierName;
+            }
+
+            if (x.Ofd != null)
+            {
+                ctx.OfdNameRu = x.Ofd.Name;
+                ctx.OfdNameKz = x.Ofd.NameKz;
+                ctx.OfdHost = x.Ofd.Host;
+            }
+
+            return ctx;
+        }
+    }
+}

@@ -5,6 +5,7 @@ using System.Linq.Expressions;
 using System.Windows;
 using System.Windows.Data;
 using Brarovo.Front.Api.Presentation.Core.Common;
+using DynamicExpression = Brarovo.Front.Api.Presentation.Core.Common.DynamicExpression;
 
 namespace Brarovo.Front.Api.Presentation.Core.Converters
 {

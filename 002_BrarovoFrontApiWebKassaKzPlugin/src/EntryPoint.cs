@@ -146,7 +146,7 @@ namespace Brarovo.Front.Api.WebKassaKzPlugin
             }
         }
 
-        private static void ConfigureServices(IServiceCollection services)
+        internal static void ConfigureServices(IServiceCollection services)
         {
             PluginContext.Log.Info("EntryPoint.ConfigureServices :: вызов метода");
 

@@ -5,7 +5,7 @@ namespace Brarovo.Front.Api.WebKassaKzPlugin.Helpers;
 
 internal static class braratroExtensions
 {
-    public static bool IsValidEmail(string email)
+    public static bool IsValidEmail(this string email)
     {
         if (string.IsNullOrWhiteSpace(email))
             return false;

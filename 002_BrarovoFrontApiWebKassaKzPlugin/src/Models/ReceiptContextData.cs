@@ -16,6 +16,15 @@ namespace Brarovo.Front.Api.WebKassaKzPlugin.Models
         /// </summary>
         public string VatSeriesNumberLine { get; set; }
 
+        /// <summary>
+        /// Null when unknown.
+        /// </summary>
+        public bool? IsVatPayer { get; set; }
+
+        public string VatSeria { get; set; }
+
+        public string VatNumber { get; set; }
+
         public string UniqueNumber { get; set; }
 
         public string RegistrationNumber { get; set; }
@@ -61,6 +70,21 @@ namespace Brarovo.Front.Api.WebKassaKzPlugin.Models
             if (!string.IsNullOrWhiteSpace(patch.VatSeriesNumberLine))
             {
                 VatSeriesNumberLine = patch.VatSeriesNumberLine;
+            }
+
+            if (patch.IsVatPayer.HasValue)
+            {
+                IsVatPayer = patch.IsVatPayer;
+            }
+
+            if (!string.IsNullOrWhiteSpace(patch.VatSeria))
+            {
+                VatSeria = patch.VatSeria;
+            }
+
+            if (!string.IsNullOrWhiteSpace(patch.VatNumber))
+            {
+                VatNumber = patch.VatNumber;
             }
 
             if (!string.IsNullOrWhiteSpace(patch.UniqueNumber))
@@ -172,7 +196,10 @@ namespace Brarovo.Front.Api.WebKassaKzPlugin.Models
             var ctx = new ReceiptContextData
             {
                 TaxPayerName = x.TaxPayerName,
-                TaxPayerIn = x.TaxPayerIN
+                TaxPayerIn = x.TaxPayerIN,
+                IsVatPayer = x.TaxPayerVAT,
+                VatSeria = x.TaxPayerVATSeria,
+                VatNumber = x.TaxPayerVATNumber
             };
 
             // The line is built only for VAT payers with at least a series or a number; the

@@ -88,6 +88,23 @@ internal record CheckResponse : MoneyOperationResponse
     /// </summary>
     [JsonProperty(nameof(TicketPrintFormat), NullValueHandling = NullValueHandling.Ignore)]
     public List<CheckResponseTicketPrintFormatItem>? TicketPrintFormat { get; set; }
+
+    /// <summary>
+    /// Local state: the cheque sits in the offline queue and has no fiscal data yet.
+    /// </summary>
+    [JsonIgnore]
+    public bool IsQueued { get; set; }
+
+    /// <summary>
+    /// The placeholder result of a queued cheque, dated by when it was queued.
+    /// </summary>
+    public static CheckResponse ForQueuedCheck(System.DateTime queuedAt) => new CheckResponse
+    {
+        IsQueued = true,
+        OfflineMode = true,
+        CashboxOfflineMode = true,
+        DateTime = queuedAt.ToString("dd.MM.yyyy HH:mm:ss", System.Globalization.CultureInfo.InvariantCulture)
+    };
 }
 
 /// <summary>

@@ -78,6 +78,12 @@ namespace Brarovo.Front.Api.WebKassaKzPlugin.Models.Sql
         public bool IsRefund { get; set; }
 
         /// <summary>
+        /// The prepayment cheque carried the order's items.
+        /// </summary>
+        [Column(Name = "ContainsOrderItems")]
+        public bool ContainsOrderItems { get; set; }
+
+        /// <summary>
         /// RequestBodyJson.
         /// </summary>
         [Column(Name = "RequestBodyJson", DataType = DataType.Text)]

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Concurrent;
 using System.Threading;
+using Brarovo.Front.Api.WebKassaKzPlugin.Services.Logging;
 
 namespace Brarovo.Front.Api.WebKassaKzPlugin.Services.Background
 {
@@ -23,6 +24,11 @@ namespace Brarovo.Front.Api.WebKassaKzPlugin.Services.Background
             () => new OfflineQueueBackgroundSender());
 
         public static OfflineQueueBackgroundSender Instance => LazyInstance.Value;
+
+        /// <summary>
+        /// The plug-in's log for sender failures; the host log is used until it is set.
+        /// </summary>
+        public static IPluginLogger Logger { get; set; }
 
         private readonly ConcurrentDictionary<Guid, Action> _senders = new ConcurrentDictionary<Guid, Action>();
         private readonly object _timerLock = new object();
@@ -94,8 +100,12 @@ namespace Brarovo.Front.Api.WebKassaKzPlugin.Services.Background
                 }
                 catch (Exception ex)
                 {
-                    PluginContext.Log.Warn($"{nameof(OfflineQueueBackgroundSender)}.{nameof(Tick)} :: " +
-                                           $"sender execution failed: {ex.Message}");
+                    var message = $"{nameof(OfflineQueueBackgroundSender)}.{nameof(Tick)} :: " +
+                                  $"sender execution failed: {ex.Message}";
+                    if (Logger != null)
+                        Logger.Warn(message, ex);
+                    else
+                        PluginContext.Log.Warn(message);
                 }
             }
         }

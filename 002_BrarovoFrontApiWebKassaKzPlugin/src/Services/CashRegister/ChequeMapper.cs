@@ -849,7 +849,7 @@ namespace Brarovo.Front.Api.WebKassaKzPlugin.Services.CashRegister
         /// </summary>
         public static List<CheckRequestPosition> BuildPositions(
             IReadOnlyList<ChequeSale> sales,
-            IPluginLogger logger)
+            IPluginLogger logger = null)
         {
             if (sales == null)
             {
@@ -1125,7 +1125,7 @@ namespace Brarovo.Front.Api.WebKassaKzPlugin.Services.CashRegister
         /// </summary>
         public static HashSet<CheckRequestPayment> BuildPayments(
             ChequeTask chequeTask,
-            IPluginLogger logger,
+            IPluginLogger logger = null,
             ChequePaymentAdjustments paymentAdjustments = null)
         {
             var payments = new HashSet<CheckRequestPayment>();

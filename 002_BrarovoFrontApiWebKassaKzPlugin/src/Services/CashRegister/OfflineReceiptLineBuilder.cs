@@ -30,7 +30,7 @@ namespace Brarovo.Front.Api.WebKassaKzPlugin.Services.CashRegister
         /// from cashBoxFallback, the address may be in either language, and the OFD may be given by
         /// host or Russian name.
         /// </summary>
-        public static bool IsReceiptContextIncomplete(ReceiptContextData ctx, string cashBoxFallback)
+        public static bool IsReceiptContextIncomplete(this ReceiptContextData ctx, string cashBoxFallback)
         {
             if (ctx == null) return true;
             if (string.IsNullOrWhiteSpace(ctx.UniqueNumber) && string.IsNullOrWhiteSpace(cashBoxFallback)) return true;

@@ -421,8 +421,8 @@ namespace Brarovo.Front.Api.WebKassaKzPlugin.Services.CashRegister
 				chequeTask,
 				_logger,
 				db,
-				operationFlowType: FiscalOperationFlowType.PrepaymentPayment,
-				externalCheckNumber: ChequeMapper.BuildPrepaymentExternalCheckNumber(chequeTask.OrderNumber, prepaymentId.Value)
+				flowType: FiscalOperationFlowType.PrepaymentPayment,
+				externalCheckNumberOverride: ChequeMapper.BuildPrepaymentExternalCheckNumber(chequeTask.OrderNumber, prepaymentId.Value)
 			);
 
 			var response = SendCheckOrThrow(request);
@@ -459,8 +459,8 @@ namespace Brarovo.Front.Api.WebKassaKzPlugin.Services.CashRegister
 				chequeTask,
 				_logger,
 				db,
-				operationFlowType: FiscalOperationFlowType.PrepaymentRefund,
-				orderIdOverride: saleOrderId);
+				flowType: FiscalOperationFlowType.PrepaymentRefund,
+				saleOrderId: saleOrderId);
 			var response = SendCheckOrThrow(request);
 			var state = ResolveProcessState(response);
 
@@ -571,8 +571,8 @@ namespace Brarovo.Front.Api.WebKassaKzPlugin.Services.CashRegister
 					_logger,
 					db,
 					adjustments,
-					operationFlowType: FiscalOperationFlowType.FinalPayment,
-					externalCheckNumber: externalCheckNumber);
+					flowType: FiscalOperationFlowType.FinalPayment,
+					externalCheckNumberOverride: externalCheckNumber);
 			}
 			catch (InvalidOperationException ex)
 			{
@@ -872,8 +872,8 @@ namespace Brarovo.Front.Api.WebKassaKzPlugin.Services.CashRegister
 				_logger,
 				db,
 				adjustments,
-				operationFlowType: FiscalOperationFlowType.FinalRefund,
-				orderIdOverride: saleOrderId);
+				flowType: FiscalOperationFlowType.FinalRefund,
+				saleOrderId: saleOrderId);
 
 			var existingCoveringPrepayment = TryGetCoveringPrepaymentRefundResult(
 				db,

@@ -24,8 +24,13 @@ namespace Brarovo.Front.Api.WebKassaKzPlugin.Services.CashRegister
 
         /// <summary>
         /// The same flag picks both the URL and the key, so they always belong to the same mode.
+        /// The WebKassaBaseUrl setting, when set, replaces the URL of either mode.
         /// </summary>
         public static WebKassaConnection Resolve(bool isTestMode)
-            => new WebKassaConnection(isTestMode ? TestBaseUrl : ProductionBaseUrl, EmbeddedApiKeys.Get(isTestMode));
+            => new WebKassaConnection(
+                string.IsNullOrWhiteSpace(Properties.Settings.Default.WebKassaBaseUrl)
+                    ? (isTestMode ? TestBaseUrl : ProductionBaseUrl)
+                    : Properties.Settings.Default.WebKassaBaseUrl,
+                EmbeddedApiKeys.Get(isTestMode));
     }
 }

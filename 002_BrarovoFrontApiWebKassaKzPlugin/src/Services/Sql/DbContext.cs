@@ -910,7 +910,7 @@ namespace Brarovo.Front.Api.WebKassaKzPlugin.Services.Sql
         /// Находит уже фискализированную продажу по заказу (и, если
         /// предоставлена, по привязанной предоплате; иначе — без предоплаты).
         /// </summary>
-        internal FiscalResultCache FindSourceSale(Guid orderId, Guid? prepaymentId)
+        internal FiscalResultCache FindSourceSale(Guid orderId, Guid? prepaymentId = null)
         {
             return ExecuteDatabaseOperation(() =>
             {

@@ -31,7 +31,7 @@ namespace Brarovo.Front.Api.WebKassaKzPlugin.Services.Sql
         /// </summary>
         private static DateTime TtlThreshold(DateTime now)
         {
-            return now.AddHours(-72);
+            return now.AddHours(-Constants.OfflineQueueLimits.QueueTtlHours);
         }
     }
 }

@@ -1,5 +1,6 @@
 namespace Brarovo.Front.Api.WebKassaKzPlugin.Services.Telemetry
 {
+    using OpenTelemetry;
     using OpenTelemetry.Exporter;
     using OpenTelemetry.Metrics;
     using OpenTelemetry.Resources;

@@ -410,7 +410,7 @@ namespace Brarovo.Front.Api.WebKassaKzPlugin.Services.Sql
                 // The name is matched against sqlite_master with a bound parameter. A plain =
                 // comparison on text in SQLite is case-sensitive, so the mapped name must match
                 // the stored name exactly.
-                var tableName = MappingSchema.GetEntityDescriptor(typeof(T)).Name;
+                var tableName = MappingSchema.GetEntityDescriptor(typeof(T)).Name.Name;
                 string sql = @"SELECT name FROM sqlite_master WHERE type='table' AND name=@tableName";
                 // No row and a row with an empty name both count as a missing table.
                 return !string.IsNullOrEmpty(this.Query<string>(sql, new { tableName }).FirstOrDefault());
@@ -459,16 +459,17 @@ namespace Brarovo.Front.Api.WebKassaKzPlugin.Services.Sql
                 {
                     try
                     {
-                        // Each attempt runs in its own transaction. If func throws, the
+                        // Each attempt runs in its own transaction, or inside the caller's
+                        // when one is already open (a nested operation). If func throws, the
                         // transaction is disposed without Commit and rolls back, so a failed
                         // attempt leaves none of its writes behind. func may run up to three
                         // times, so anything it does outside the database happens again on each
                         // retry.
-                        using (var transaction = BeginTransaction())
+                        using (var transaction = Transaction == null ? BeginTransaction() : null)
                         {
                             _logger.Trace($"Sql.{callerName} :: начало.");
                             result = func();
-                            transaction.Commit();
+                            transaction?.Commit();
                             _logger.Trace($"Sql.{callerName} :: завершено.");
                             return result;
                         }

@@ -99,6 +99,7 @@ namespace BrarovoFrontApi.Tests
             WebKassa.Dispose();
             PluginSettings.Default.WebKassaBaseUrl = "";
             PluginSettings.Default.LogLevel = "Info";
+            Directory.Delete(Folder, recursive: true);
         }
     }
 }

@@ -1,14 +1,10 @@
 using System;
 using System.Collections.Generic;
-using System.IO;
 using System.Linq;
-using Brarovo.Front.Api;
 using Brarovo.Front.Api.Data.Device.Tasks;
 using Brarovo.Front.Api.WebKassaKzPlugin.Models.Dto;
 using Brarovo.Front.Api.WebKassaKzPlugin.Models.Sql;
 using Brarovo.Front.Api.WebKassaKzPlugin.Services.CashRegister;
-using Brarovo.Front.Api.WebKassaKzPlugin.Services.Logging;
-using Brarovo.Front.Api.WebKassaKzPlugin.Services.Sql;
 using LinqToDB;
 using Xunit;
 
@@ -171,40 +167,32 @@ namespace BrarovoFrontApi.Tests.Rules
         [Fact]
         public void RefundTakesItsReturnBasisFromTheRecordedSaleAndExplainsWhenThereIsNone()
         {
-            PluginContext.Reset();
-            var folder = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "brarovo-rules", Guid.NewGuid().ToString("N"))).FullName;
-            try
+            using var scratch = new ScratchDatabase();
+            var db = scratch.Db;
+            ChequeTask Refund() { var t = Task(2300m, Sale(1, 2300m)); t.IsRefund = true; return t; }
+            var recorded = Refund();
+            var incomplete = Refund();
+            var queued = Refund();
+            FiscalResultCache Row(ChequeTask t, string json) => new FiscalResultCache
             {
-                using var db = DbContext.OpenFile(new PluginLogger(), Path.Combine(folder, "SN1_001.db"));
-                ChequeTask Refund() { var t = Task(2300m, Sale(1, 2300m)); t.IsRefund = true; return t; }
-                var recorded = Refund();
-                var incomplete = Refund();
-                var queued = Refund();
-                FiscalResultCache Row(ChequeTask t, string json) => new FiscalResultCache
-                {
-                    OrderId = t.OrderId, IsFinal = true, CheckNumber = "CN1", DateTime = "01.02.2025 10:00:00", OfflineMode = true,
-                    ResponseJson = json, CreatedDateTime = DateTime.Now, UpdatedDateTime = DateTime.Now
-                };
-                db.Insert(Row(recorded, "{\"Data\":{\"Total\":2300.0,\"Cashbox\":{\"RegistrationNumber\":\"RN1\"}}}"));
-                db.Insert(Row(incomplete, "{\"Data\":{\"Total\":2300.0}}"));
-                db.Insert(new RequestCache { OrderId = queued.OrderId, IsSent = false, CreatedDateTime = DateTime.Now });
+                OrderId = t.OrderId, IsFinal = true, CheckNumber = "CN1", DateTime = "01.02.2025 10:00:00", OfflineMode = true,
+                ResponseJson = json, CreatedDateTime = DateTime.Now, UpdatedDateTime = DateTime.Now
+            };
+            db.Insert(Row(recorded, "{\"Data\":{\"Total\":2300.0,\"Cashbox\":{\"RegistrationNumber\":\"RN1\"}}}"));
+            db.Insert(Row(incomplete, "{\"Data\":{\"Total\":2300.0}}"));
+            db.Insert(new RequestCache { OrderId = queued.OrderId, IsSent = false, CreatedDateTime = DateTime.Now });
 
-                var request = ChequeMapper.BuildRequest(recorded, null, db);
+            var request = ChequeMapper.BuildRequest(recorded, null, db);
 
-                Assert.Equal(EnumCheckOperationType.SaleReturn, request.OperationType);
-                Assert.True(request.Refund);
-                var basis = request.ReturnBasisDetails;
-                Assert.Equal(("01.02.2025 10:00:00", "CN1", 2300m, "RN1", true), (basis.DateTime, basis.CheckNumber, basis.Total, basis.RegistrationNumber, basis.IsOffline));
+            Assert.Equal(EnumCheckOperationType.SaleReturn, request.OperationType);
+            Assert.True(request.Refund);
+            var basis = request.ReturnBasisDetails;
+            Assert.Equal(("01.02.2025 10:00:00", "CN1", 2300m, "RN1", true), (basis.DateTime, basis.CheckNumber, basis.Total, basis.RegistrationNumber, basis.IsOffline));
 
-                Assert.Contains("локальная БД", Assert.Throws<InvalidOperationException>(() => ChequeMapper.BuildRequest(recorded, null, null)).Message);
-                Assert.Contains("неполные", Assert.Throws<InvalidOperationException>(() => ChequeMapper.BuildRequest(incomplete, null, db)).Message);
-                Assert.Contains("оффлайн-очереди", Assert.Throws<InvalidOperationException>(() => ChequeMapper.BuildRequest(queued, null, db)).Message);
-                Assert.Contains("не найдена", Assert.Throws<InvalidOperationException>(() => ChequeMapper.BuildRequest(Refund(), null, db)).Message);
-            }
-            finally
-            {
-                try { Directory.Delete(folder, true); } catch (IOException) { }
-            }
+            Assert.Contains("локальная БД", Assert.Throws<InvalidOperationException>(() => ChequeMapper.BuildRequest(recorded, null, null)).Message);
+            Assert.Contains("неполные", Assert.Throws<InvalidOperationException>(() => ChequeMapper.BuildRequest(incomplete, null, db)).Message);
+            Assert.Contains("оффлайн-очереди", Assert.Throws<InvalidOperationException>(() => ChequeMapper.BuildRequest(queued, null, db)).Message);
+            Assert.Contains("не найдена", Assert.Throws<InvalidOperationException>(() => ChequeMapper.BuildRequest(Refund(), null, db)).Message);
         }
     }
 }

@@ -1,14 +1,10 @@
 using System;
 using System.Collections.Generic;
-using System.IO;
-using Brarovo.Front.Api;
 using Brarovo.Front.Api.Data.Device.Tasks;
 using Brarovo.Front.Api.Data.Orders;
 using Brarovo.Front.Api.Data.Payments;
 using Brarovo.Front.Api.WebKassaKzPlugin.Models.Sql;
 using Brarovo.Front.Api.WebKassaKzPlugin.Services.CashRegister;
-using Brarovo.Front.Api.WebKassaKzPlugin.Services.Logging;
-using Brarovo.Front.Api.WebKassaKzPlugin.Services.Sql;
 using LinqToDB;
 using Xunit;
 
@@ -111,25 +107,17 @@ namespace BrarovoFrontApi.Tests.Rules
         [Fact]
         public void OrphanFiscalCacheIsAPrintedPrepaymentWithoutAnOperationRecord()
         {
-            PluginContext.Reset();
-            var folder = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "brarovo-rules", Guid.NewGuid().ToString("N"))).FullName;
-            try
-            {
-                using var db = DbContext.OpenFile(new PluginLogger(), Path.Combine(folder, "SN1_001.db"));
-                Guid order = Guid.NewGuid(), refundOnly = Guid.NewGuid();
-                db.Insert(new FiscalResultCache { OrderId = order, PrepaymentId = A, IsFinal = true });
-                db.Insert(new FiscalResultCache { OrderId = refundOnly, PrepaymentId = A, IsFinal = true, Refund = true });
+            using var scratch = new ScratchDatabase();
+            var db = scratch.Db;
+            Guid order = Guid.NewGuid(), refundOnly = Guid.NewGuid();
+            db.Insert(new FiscalResultCache { OrderId = order, PrepaymentId = A, IsFinal = true });
+            db.Insert(new FiscalResultCache { OrderId = refundOnly, PrepaymentId = A, IsFinal = true, Refund = true });
 
-                Assert.True(PrepaymentResolver.HasOrphanFiscalCache(db, order));
-                Assert.False(PrepaymentResolver.HasOrphanFiscalCache(db, refundOnly));
+            Assert.True(PrepaymentResolver.HasOrphanFiscalCache(db, order));
+            Assert.False(PrepaymentResolver.HasOrphanFiscalCache(db, refundOnly));
 
-                db.Insert(new PrepaymentFiscalOperation { OrderId = order, PrepaymentId = A, IsRefund = true });
-                Assert.False(PrepaymentResolver.HasOrphanFiscalCache(db, order));
-            }
-            finally
-            {
-                try { Directory.Delete(folder, true); } catch (IOException) { }
-            }
+            db.Insert(new PrepaymentFiscalOperation { OrderId = order, PrepaymentId = A, IsRefund = true });
+            Assert.False(PrepaymentResolver.HasOrphanFiscalCache(db, order));
         }
     }
 }

@@ -210,5 +210,6 @@ public class EntryPoint : IFrontPlugin, IDisposable
     public void Dispose()
     {
         _subscriptions?.Dispose();
+        (_serviceProvider as IDisposable)?.Dispose();
     }
 }

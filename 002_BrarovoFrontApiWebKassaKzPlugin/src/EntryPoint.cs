@@ -290,6 +290,7 @@ namespace Brarovo.Front.Api.WebKassaKzPlugin
         public void Dispose()
         {
             _subscriptions?.Dispose();
+            (_serviceProvider as IDisposable)?.Dispose();
         }
     }
 }

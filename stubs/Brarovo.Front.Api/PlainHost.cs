@@ -44,6 +44,8 @@ namespace Brarovo.Front.Api
         public ICafeSession CafeSession { get; set; }
         /// <summary>The receipt printer; null when none is configured.</summary>
         public IPrinterQueueRef ReceiptPrinter { get; set; } = new PrinterQueueRef { Name = "Receipt printer" };
+        /// <summary>While set, printing fails as it does when the printer is offline.</summary>
+        public bool PrinterOffline { get; set; }
         public IRestaurant Restaurant { get; set; } = new Restaurant { Name = "Restaurant" };
         public ITerminal Terminal { get; set; } = new Terminal { Name = "Terminal" };
         /// <summary>Null means the terminal belongs to no group.</summary>
@@ -151,6 +153,8 @@ namespace Brarovo.Front.Api
 
         public bool Print(IPrinterQueueRef printer, Document document, bool checkIsCompleted = false)
         {
+            if (PrinterOffline)
+                throw new InvalidOperationException($"Printer '{(printer as PrinterQueueRef)?.Name}' is offline.");
             if (printer == null || document?.Markup == null)
             {
                 Warn("PlainHost.Print :: nothing printed (no printer or no document)");

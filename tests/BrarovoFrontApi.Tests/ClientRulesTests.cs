@@ -90,6 +90,7 @@ namespace BrarovoFrontApi.Tests
             Assert.Single(log, l => l.Contains("/check -> ok"));
             Assert.Single(log, l => l.Contains("/MoneyOperation -> ok"));
             Assert.Empty(Read(h, db => db.RequestCacheTable.ToList()));
+            Assert.Contains(Read(h, db => db.FiscalResultCacheTable.ToList()), r => r.IsFinal && r.CheckNumber == "1000000001");
         }
 
         [Fact]

@@ -2,6 +2,7 @@ using System;
 using System.Globalization;
 using System.IO;
 using System.Linq;
+using System.Threading.Tasks;
 using Brarovo.Front.Api;
 using Brarovo.Front.Api.Data.Device.Settings;
 using Brarovo.Front.Api.Data.Device.Tasks;
@@ -55,6 +56,7 @@ namespace BrarovoFrontApi.Tests
             Assert.Equal(fields, defaults.Settings.Select(s => s.Name));
             Assert.Equal(new[] { "0", "1", "4" }, defaults.FiscalRegisterPaymentTypes.Select(p => p.Id));
             Assert.Equal(3, defaults.FiscalRegisterTaxItems.Count);
+            Assert.InRange(defaults.Font0Width.Value.Value, defaults.Font0Width.MinValue.Value, defaults.Font0Width.MaxValue.Value);
             Assert.NotNull(h.Register(defaults));
         }
 
@@ -185,7 +187,7 @@ namespace BrarovoFrontApi.Tests
         }
 
         [Fact]
-        public void XReport_IsPrintedFromWebKassaTotals_OrFromTheHostMarkupWhenWebKassaFails()
+        public async Task XReport_IsPrintedFromWebKassaTotals_OrFromTheHostMarkupWhenWebKassaFails()
         {
             using var h = new PluginHarness();
             var register = h.Started();
@@ -199,10 +201,16 @@ namespace BrarovoFrontApi.Tests
             h.WebKassa.Stop();
             register.DoXReport(new XReportTask(), Cashier, h.Host);
             Assert.Contains("STORED X", h.Host.PrintedDocuments.Last());
+
+            // a failed print leaves the cash box free for the next operation
+            h.Host.PrinterOffline = true;
+            Assert.Throws<InvalidOperationException>(() => register.DoXReport(new XReportTask(), Cashier, h.Host));
+            h.Host.PrinterOffline = false;
+            await Task.Run(() => register.DoXReport(new XReportTask(), Cashier, h.Host)).WaitAsync(TimeSpan.FromSeconds(20));
         }
 
         [Fact]
-        public void ZReport_ClosesTheShiftWithItsTotals()
+        public async Task ZReport_ClosesTheShiftWithItsTotals()
         {
             using var h = new PluginHarness();
             var register = h.Started();
@@ -215,6 +223,12 @@ namespace BrarovoFrontApi.Tests
             Assert.Contains("1200,00", report);
             register.DoCheque(PluginHarness.Cheque(Guid.NewGuid(), 100m), h.Host, h.Host, h.Host);
             Assert.Equal(2, register.GetCashRegisterStatus(new GetCashRegisterStatusTask()).SessionNumber);
+
+            // a failed print leaves the cash box free for the next operation
+            h.Host.PrinterOffline = true;
+            Assert.Throws<InvalidOperationException>(() => register.DoZReport(h.Host.CafeSession, new ZReportTask(), Cashier, h.Host));
+            h.Host.PrinterOffline = false;
+            await Task.Run(() => register.DoCheque(PluginHarness.Cheque(Guid.NewGuid(), 100m), h.Host, h.Host, h.Host)).WaitAsync(TimeSpan.FromSeconds(20));
         }
 
         [Fact]

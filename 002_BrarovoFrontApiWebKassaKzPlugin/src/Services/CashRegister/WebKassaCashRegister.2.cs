@@ -441,8 +441,14 @@ namespace Brarovo.Front.Api.WebKassaKzPlugin.Services.CashRegister
             var prepayments = _dbContext?.GetUnrefundedPrepayments(orderId.Value) ?? Array.Empty<PrepaymentFiscalOperation>();
             _logger.Trace($"WebKassaCashRegister.DoFinalPayment :: unrefunded prepayments loaded | OrderId={orderId} Count={prepayments.Length}");
             // Суммы возвращённых предоплат добавляются в итоговый чек WebKassa как наличные/карта.
+            // Prepayments an earlier attempt of this final payment already refunded count too.
             decimal additionalCash = 0;
             decimal additionalCard = 0;
+            foreach (var refunded in _dbContext?.GetAutoRefundedPrepaymentsForFinalPayment(orderId.Value) ?? Array.Empty<PrepaymentFiscalOperation>())
+            {
+                additionalCash += refunded.CashSum;
+                additionalCard += refunded.CardSum;
+            }
             foreach (var prepayment in prepayments)
             {
                 // A prepayment whose own sale is not Sent stops the final payment before its
@@ -1188,10 +1194,16 @@ namespace Brarovo.Front.Api.WebKassaKzPlugin.Services.CashRegister
             }
             finally
             {
-                var queueRef = PluginContext.Operations.TryGetReceiptChequePrinter(false);
-                if (queueRef != null)
-                    PluginContext.Operations.Print(queueRef, document, false);
-                _cashboxSemaphore.Release();
+                try
+                {
+                    var queueRef = PluginContext.Operations.TryGetReceiptChequePrinter(false);
+                    if (queueRef != null)
+                        PluginContext.Operations.Print(queueRef, document, false);
+                }
+                finally
+                {
+                    _cashboxSemaphore.Release();
+                }
             }
 
             return GetCashRegisterData();
@@ -1281,10 +1293,16 @@ namespace Brarovo.Front.Api.WebKassaKzPlugin.Services.CashRegister
             }
             finally
             {
-                var queueRef = PluginContext.Operations.TryGetReceiptChequePrinter(false);
-                if(queueRef != null)
-                    PluginContext.Operations.Print(queueRef, document, false);
-                _cashboxSemaphore.Release();
+                try
+                {
+                    var queueRef = PluginContext.Operations.TryGetReceiptChequePrinter(false);
+                    if(queueRef != null)
+                        PluginContext.Operations.Print(queueRef, document, false);
+                }
+                finally
+                {
+                    _cashboxSemaphore.Release();
+                }
             }
             return GetCashRegisterData();
         }
@@ -1307,7 +1325,7 @@ namespace Brarovo.Front.Api.WebKassaKzPlugin.Services.CashRegister
             document.Add(new XElement("pair", new XAttribute("left", "РНК:"), new XAttribute("right", result.CashboxRN)));
 
             document.Add(new XElement("pair", new XAttribute("left", "Дата смены:"), new XAttribute("right", result.StartOn)));
-            document.Add(new XElement("pair", new XAttribute("left", "Дата отчета:"), new XAttribute("right", result.StartOn)));
+            document.Add(new XElement("pair", new XAttribute("left", "Дата отчета:"), new XAttribute("right", result.ReportOn)));
             if (report == "Z")
                 document.Add(new XElement("pair", new XAttribute("left", "Дата закрытия смены:"), new XAttribute("right", result.CloseOn ?? result.StartOn)));
 

@@ -1731,15 +1731,20 @@ namespace Brarovo.Front.Api.WebKassaKzPlugin.Services.CashRegister
 			}
 			finally
 			{
-				var printer = _pluginContext.TryGetReceiptChequePrinter(false);
-
-				if (printer is not null)
+				try
 				{
-					// Printing happens while the semaphore is still held.
-					_pluginContext.Print(printer, document, false);
-				}
+					var printer = _pluginContext.TryGetReceiptChequePrinter(false);
 
-				_cashboxSemaphore.Release();
+					if (printer is not null)
+					{
+						// Printing happens while the semaphore is still held.
+						_pluginContext.Print(printer, document, false);
+					}
+				}
+				finally
+				{
+					_cashboxSemaphore.Release();
+				}
 			}
 
 			return GetCashRegisterData();
@@ -1844,14 +1849,19 @@ namespace Brarovo.Front.Api.WebKassaKzPlugin.Services.CashRegister
 			}
 			finally
 			{
-				var printer = _pluginContext.TryGetReceiptChequePrinter(false);
-
-				if (printer is not null)
+				try
 				{
-					_pluginContext.Print(printer, document, false);
-				}
+					var printer = _pluginContext.TryGetReceiptChequePrinter(false);
 
-				_cashboxSemaphore.Release();
+					if (printer is not null)
+					{
+						_pluginContext.Print(printer, document, false);
+					}
+				}
+				finally
+				{
+					_cashboxSemaphore.Release();
+				}
 			}
 
 			return GetCashRegisterData();

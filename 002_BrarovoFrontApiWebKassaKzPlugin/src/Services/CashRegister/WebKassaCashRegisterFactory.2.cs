@@ -41,8 +41,8 @@ namespace Brarovo.Front.Api.WebKassaKzPlugin.Services.CashRegister
 
         private CashRegisterSettings InitDefaultDeviceSettings()
         {
-            const int minSymbols = 64;
-            const int maxSymbols = 42;
+            const int minSymbols = 42;
+            const int maxSymbols = 64;
             const int defaultSymbols = 48;
 
             // The Settings list holds every public static field of

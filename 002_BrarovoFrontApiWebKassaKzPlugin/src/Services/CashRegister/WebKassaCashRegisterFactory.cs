@@ -35,8 +35,8 @@ namespace Brarovo.Front.Api.WebKassaKzPlugin.Services.CashRegister
         private CashRegisterSettings InitDefaultDeviceSettings()
         {
             var font0Width = 48;
-            var paperWidthMaxValue = 42;
-            var paperWidthMinValue = 64;
+            var paperWidthMaxValue = 64;
+            var paperWidthMinValue = 42;
 
             // Every public static field of WebKassaKzPluginCashRegisterSettings becomes a default
             // setting through this cast. A public static field of any other type makes it throw

@@ -62,7 +62,7 @@ namespace Brarovo.Front.Api.WebKassaKzPlugin.Services.Client
         /// <summary>
         /// The client passed in is owned by this instance, and Dispose disposes it.
         /// </summary>
-        public WebKassaHttpClient(HttpClient client, IPluginLogger logger = null)
+        public WebKassaHttpClient(HttpClient client, IPluginLogger logger)
         {
             _client = client ?? throw new ArgumentNullException(nameof(client));
             _logger = logger ?? throw new ArgumentNullException(nameof(logger));
@@ -425,13 +425,15 @@ namespace Brarovo.Front.Api.WebKassaKzPlugin.Services.Client
                     throw CreateWebKassaException(result.ResponseData);
                 }
 
-                return SendUsingAlternativeDomains<TRequest, TResponse>(
+                // The answer of the alternative domain goes through the checks and the local save
+                // below.
+                result = new RequestResult<TResponse>(SendUsingAlternativeDomains<TRequest, TResponse>(
                     requestBody,
                     url,
                     result.AlternativeDomains,
                     apiKey,
                     allowReauthorization,
-                    callerName);
+                    callerName), null);
             }
 
             // Code 2 leads to at most one reauthorization per call. ReauthorizeAndRetry re-enters
@@ -469,8 +471,16 @@ namespace Brarovo.Front.Api.WebKassaKzPlugin.Services.Client
                 url != null &&
                 url.IndexOf("check", StringComparison.OrdinalIgnoreCase) >= 0)
             {
-                TrySaveImmediateFiscalResult(successfulCheckRequest, successfulCheckResponse);
-                TryMergeReceiptContextFromCheckResponse(successfulCheckResponse, successfulCheckRequest.CashboxUniqueNumber);
+                // The check is already fiscalized here, so a failed local save is only logged.
+                try
+                {
+                    TrySaveImmediateFiscalResult(successfulCheckRequest, successfulCheckResponse);
+                    TryMergeReceiptContextFromCheckResponse(successfulCheckResponse, successfulCheckRequest.CashboxUniqueNumber);
+                }
+                catch (Exception ex)
+                {
+                    _logger.Warn($"SendAuthRequest.{effectiveCallerName} :: failed to save the result of a successful check | ExternalCheckNumber={successfulCheckRequest.ExternalCheckNumber} Message={ex.Message}");
+                }
             }
             _logger.Debug(
                 $"SendAuthRequest.{effectiveCallerName} :: success | Url={url} CorrelationId={GetCorrelationId(requestBody) ?? "n/a"}");

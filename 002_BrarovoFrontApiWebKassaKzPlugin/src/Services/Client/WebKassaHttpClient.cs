@@ -86,12 +86,12 @@ namespace Brarovo.Front.Api.WebKassaKzPlugin.Services.Client
 
         public WebKassaHttpClient(
             HttpClient client,
-            IPluginLogger logger = null,
+            IPluginLogger logger,
             ITelemetryService telemetry = null,
             IWebKassaDbContextFactory dbContextFactory = null)
         {
-            // The logger is required even though the parameter defaults to null. Without a
-            // database factory, the local cache and connection-log methods return early.
+            // The logger is required. Without a database factory, the local cache and
+            // connection-log methods return early.
             _client = client ?? throw new ArgumentNullException(nameof(client));
             _logger = logger ?? throw new ArgumentNullException(nameof(logger));
             _telemetry = telemetry;
@@ -461,13 +461,14 @@ namespace Brarovo.Front.Api.WebKassaKzPlugin.Services.Client
                 }
 
                 // The domains come from the AlternativeDomainNames header of this same response.
-                return SendUsingAlternativeDomains<TRequest, TResponse>(
+                // Their answer goes through the checks and the local save below.
+                responseResult = new RequestResult<TResponse>(SendUsingAlternativeDomains<TRequest, TResponse>(
                     requestBody,
                     url,
                     responseResult.AlternativeDomains,
                     apiKey,
                     allowReauthorization,
-                    callerName);
+                    callerName), null);
             }
 
             // Code 2 triggers one re-authorization followed by a single retry. The retry runs with

@@ -240,8 +240,9 @@ namespace Brarovo.Front.Api.WebKassaKzPlugin.Services.Sql
                     var columnName = column.ColumnName;
                     var columnType = GetSQLiteDataType(column);
                     // Strings and Nullable<T> columns are added as nullable. Every other type is
-                    // added with NOT NULL.
-                    var nullConstraint = IsNullableType(column.MemberType) ? "" : " NOT NULL";
+                    // added with NOT NULL and a default, which SQLite requires for existing rows.
+                    var nullConstraint = IsNullableType(column.MemberType) ? "" : " NOT NULL DEFAULT " +
+                        (columnType == "DATETIME" ? "'0001-01-01 00:00:00'" : columnType == "TEXT" ? $"'{Guid.Empty}'" : "0");
 
                     // Проверяем наличие столбца в таблице
                     var checkColumnSql = $@"
@@ -374,7 +375,8 @@ namespace Brarovo.Front.Api.WebKassaKzPlugin.Services.Sql
                     // the retry delay below.
                     lock (lockShiftControlDBContext)
                     {
-                        using (var transaction = this.BeginTransaction())
+                        // A nested operation joins the transaction that is already open.
+                        using (var transaction = Transaction == null ? this.BeginTransaction() : null)
                         {
                             try
                             {
@@ -382,7 +384,7 @@ namespace Brarovo.Front.Api.WebKassaKzPlugin.Services.Sql
 
                                 result = func.Invoke();
 
-                                transaction.Commit();
+                                transaction?.Commit();
                                 _logger.Trace($"Sql.{methodName} :: finished.");
                                 return result;
                             }
@@ -390,7 +392,7 @@ namespace Brarovo.Front.Api.WebKassaKzPlugin.Services.Sql
                             {
                                 // Rollback discards any partial writes from the failed attempt
                                 // before the next attempt runs func again from the start.
-                                transaction.Rollback();
+                                transaction?.Rollback();
                                 _logger.Error($"Sql.{methodName} :: Database operation attempt {currentRetryCount + 1} failed: {ExceptionMessages(transationEx)}");
 
                                 currentRetryCount++;
@@ -398,6 +400,7 @@ namespace Brarovo.Front.Api.WebKassaKzPlugin.Services.Sql
                                 if (currentRetryCount >= maxRetryCount)
                                 {
                                     _logger.Error($"Sql.{methodName} :: All attempts failed.");
+                                    throw;
                                 }
 
                                 // Нарастающая задержка перед повтором
@@ -410,6 +413,7 @@ namespace Brarovo.Front.Api.WebKassaKzPlugin.Services.Sql
             catch (Exception updateex)
             {
                 _logger.Error($"Sql.{methodName} :: Database failed: {ExceptionMessages(updateex)}");
+                throw;
             }
 
             return result;
@@ -466,7 +470,7 @@ namespace Brarovo.Front.Api.WebKassaKzPlugin.Services.Sql
             ExecuteDatabaseOperation<object>(() =>
             {
                 // This check runs inside the retried block. A null operation is therefore logged
-                // as three failed attempts, and the caller gets no exception.
+                // as three failed attempts before the exception reaches the caller.
                 if (operation == null)
                 {
                     throw new ArgumentNullException(nameof(operation));
@@ -523,8 +527,7 @@ namespace Brarovo.Front.Api.WebKassaKzPlugin.Services.Sql
                 _logger.Trace($"DbContext.GetUnrefundedPrepayments :: query | OrderId={orderId}");
 
                 // Only sales of the PrepaymentPayment flow that are not yet marked refunded are
-                // returned, oldest first. The result is empty when none match, and null if the
-                // database operation fails.
+                // returned, oldest first. The result is empty when none match.
                 var result = PrepaymentFiscalOperationTable
                     .Where(x => x.OrderId == orderId
                         && x.FlowType == FiscalOperationFlowType.PrepaymentPayment
@@ -638,8 +641,8 @@ namespace Brarovo.Front.Api.WebKassaKzPlugin.Services.Sql
         /// </summary>
         public ReceiptContextData GetReceiptContextData(string cashBoxNo)
         {
-            // This method never returns null. A blank register number, a missing row, an empty
-            // payload or a failed database operation all yield an empty ReceiptContextData.
+            // This method never returns null. A blank register number, a missing row or an empty
+            // payload all yield an empty ReceiptContextData.
             if (string.IsNullOrWhiteSpace(cashBoxNo))
             {
                 return new ReceiptContextData();

@@ -28,18 +28,17 @@ namespace Brarovo.Front.Api.WebKassaKzPlugin.Services.Telemetry
                 return;
             }
 
-            // One operation throwing ends the loop, so the operations after it are skipped for
-            // that call.
-            try
+            // One operation throwing is logged, and the operations after it still get the call.
+            foreach (var operation in operations)
             {
-                foreach (var operation in operations)
+                try
                 {
                     operation.Dispose();
                 }
-            }
-            catch (Exception ex)
-            {
-                logger.Warn($"Telemetry error (operation.dispose): {ex.Message}");
+                catch (Exception ex)
+                {
+                    logger.Warn($"Telemetry error (operation.dispose): {ex.Message}");
+                }
             }
         }
 
@@ -50,16 +49,16 @@ namespace Brarovo.Front.Api.WebKassaKzPlugin.Services.Telemetry
                 return;
             }
 
-            try
+            foreach (var operation in operations)
             {
-                foreach (var operation in operations)
+                try
                 {
                     operation.SetSuccessStatus();
                 }
-            }
-            catch (Exception ex)
-            {
-                logger.Warn($"Telemetry error (operation.success): {ex.Message}");
+                catch (Exception ex)
+                {
+                    logger.Warn($"Telemetry error (operation.success): {ex.Message}");
+                }
             }
         }
 
@@ -70,16 +69,16 @@ namespace Brarovo.Front.Api.WebKassaKzPlugin.Services.Telemetry
                 return;
             }
 
-            try
+            foreach (var operation in operations)
             {
-                foreach (var operation in operations)
+                try
                 {
                     operation.SetFailedStatus(exception);
                 }
-            }
-            catch (Exception ex)
-            {
-                logger.Warn($"Telemetry error (operation.failed): {ex.Message}");
+                catch (Exception ex)
+                {
+                    logger.Warn($"Telemetry error (operation.failed): {ex.Message}");
+                }
             }
         }
     }

@@ -25,7 +25,7 @@ namespace Brarovo.Front.Api.Presentation.Core.Converters
         /// The result is true only for the one Visibility that maps back from true. Hidden and
         /// non-Visibility values give false.
         /// </summary>
-        public object ConvertBack(object value, Type targetTypes, object parameter, CultureInfo culture)
+        public object ConvertBack(object value, Type targetType, object parameter, CultureInfo culture)
         {
             if (value == null || Equals(value, DependencyProperty.UnsetValue))
             {

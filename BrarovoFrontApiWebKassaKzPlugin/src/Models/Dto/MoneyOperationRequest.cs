@@ -13,7 +13,7 @@ record MoneyOperationRequest : ZXReportRequest
     /// Тип операции 0 - внесение, 1 - выплата 
     /// </summary>
     [JsonProperty("OperationType")]
-    public EnumMoneyOperationType OperationOperationType { get; set; }
+    public EnumMoneyOperationType OperationType { get; set; }
 
     /// <summary>
     /// This has no null handling and is not nullable, so it is always written, as 0 when never set.

@@ -41,7 +41,7 @@ namespace Brarovo.Front.Api.WebKassaKzPlugin.Models.Dto
         /// The attribute keeps the key spelled "WithDrawal" when serializing.
         /// </summary>
         [JsonProperty("WithDrawal")]
-        public MoneyOperationSummary? WithDrawal { get; set; }
+        public MoneyOperationSummary? Withdrawal { get; set; }
     }
 
     internal record MoneyOperationSummary

@@ -178,13 +178,13 @@ namespace Brarovo.Front.Api.WebKassaKzPlugin.Services.Client
             _requestTimeoutSeconds = seconds;
         }
 
-        public MoneyOperationResponse MoneyOperation(EnumMoneyOperationType operationOperationType, decimal sum, string externalChequeNumber)
+        public MoneyOperationResponse MoneyOperation(EnumMoneyOperationType operationType, decimal sum, string externalChequeNumber)
         {
             var requestBody = new MoneyOperationRequest
             {
                 Token = _token,
                 CashboxUniqueNumber = _cashBoxNo,
-                OperationOperationType = operationOperationType,
+                OperationType = operationType,
                 Sum = sum,
                 ExternalCheckNumber = externalChequeNumber
             };

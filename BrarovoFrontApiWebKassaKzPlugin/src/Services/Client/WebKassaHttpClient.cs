@@ -211,13 +211,13 @@ namespace Brarovo.Front.Api.WebKassaKzPlugin.Services.Client
             _requestTimeoutSeconds = seconds;
         }
 
-        public MoneyOperationResponse MoneyOperation(EnumMoneyOperationType operationOperationType, decimal sum, string externalChequeNumber)
+        public MoneyOperationResponse MoneyOperation(EnumMoneyOperationType operationType, decimal sum, string externalChequeNumber)
         {
             var request = new MoneyOperationRequest
             {
                 Token = _token,
                 CashboxUniqueNumber = _cashBoxNo,
-                OperationOperationType = operationOperationType,
+                OperationType = operationType,
                 Sum = sum,
                 ExternalCheckNumber = externalChequeNumber
             };
@@ -1493,8 +1493,8 @@ namespace Brarovo.Front.Api.WebKassaKzPlugin.Services.Client
             if (_dbContextFactory == null || string.IsNullOrWhiteSpace(_cashBoxNo) || response == null)
                 return;
 
-            var genData = ReceiptContextData.FromCheckResponse(response);
-            if (genData == null)
+            var receiptContext = ReceiptContextData.FromCheckResponse(response);
+            if (receiptContext == null)
                 return;
 
             // The cashbox number from the request wins. The database opened is still the one for
@@ -1510,7 +1510,7 @@ namespace Brarovo.Front.Api.WebKassaKzPlugin.Services.Client
                     if (db == null)
                         return;
 
-                    db.UpsertReceiptContextMerge(target, genData);
+                    db.UpsertReceiptContextMerge(target, receiptContext);
                 }
             }
             catch (Exception ex)
@@ -1525,8 +1525,8 @@ namespace Brarovo.Front.Api.WebKassaKzPlugin.Services.Client
             if (_dbContextFactory == null || xReport == null || string.IsNullOrWhiteSpace(_cashBoxNo))
                 return;
 
-            var genData = ReceiptContextData.FromXReport(xReport);
-            if (genData == null)
+            var receiptContext = ReceiptContextData.FromXReport(xReport);
+            if (receiptContext == null)
                 return;
 
             try
@@ -1536,7 +1536,7 @@ namespace Brarovo.Front.Api.WebKassaKzPlugin.Services.Client
                     if (db == null)
                         return;
 
-                    db.UpsertReceiptContextMerge(_cashBoxNo, genData);
+                    db.UpsertReceiptContextMerge(_cashBoxNo, receiptContext);
                 }
             }
             catch (Exception ex)
@@ -2109,10 +2109,10 @@ namespace Brarovo.Front.Api.WebKassaKzPlugin.Services.Client
 
                 foreach (var err in errors)
                 {
-                    var c = err["Code"];
+                    var codeToken = err["Code"];
                     // A non-numeric Code throws and is caught below, so the whole response then
                     // counts as not having the code.
-                    if (c != null && c.Value<int>() == code)
+                    if (codeToken != null && codeToken.Value<int>() == code)
                     {
                         return true;
                     }

@@ -19,7 +19,7 @@ namespace Brarovo.Front.Api.WebKassaKzPlugin.Services.Sql
     {
         private readonly IPluginLogger _logger;
 
-        public ITable<Shift> OrderTable => this.GetTable<Shift>();
+        public ITable<Shift> ShiftTable => this.GetTable<Shift>();
         public ITable<VersionDb> VersionTable => this.GetTable<VersionDb>();
         public ITable<ConnectionData> ConnectionDataTable => this.GetTable<ConnectionData>();
         public ITable<RequestCache> RequestCacheTable => this.GetTable<RequestCache>();

@@ -18,8 +18,8 @@ namespace Brarovo.Front.Api.WebKassaKzPlugin.Services.CashRegister
     /// </summary>
     internal static class ChequeMapper
     {
-        private const int DefaultUnitCode = 796;
-        private const long TaxTypeVat = 100;
+        internal const int DefaultUnitCode = 796;
+        internal const long TaxTypeVat = 100;
         private const long TaxTypeNoVat = 0;
 
         internal const int MaxExternalCheckNumberLength = 50;
@@ -153,7 +153,7 @@ namespace Brarovo.Front.Api.WebKassaKzPlugin.Services.CashRegister
             var chequeId = GetChequeId(chequeTask);
             // Refund follows the task flags even when operationTypeOverride sets another operation
             // type.
-            var isAnnulled = chequeTask.IsCancellation || chequeTask.IsRefund;
+            var isRefund = chequeTask.IsCancellation || chequeTask.IsRefund;
 
             // The round type is fixed at NoRound, and taxes are recomputed with it, replacing the
             // per-position rounded values set in MapPosition. Example at 12%: a position totalling
@@ -176,7 +176,7 @@ namespace Brarovo.Front.Api.WebKassaKzPlugin.Services.CashRegister
                 ReturnBasisDetails = returnBasisDetails,
                 OrderId = orderId,
                 ChequeId = chequeId,
-                Refund = isAnnulled,
+                Refund = isRefund,
                 PrepaymentId = prepaymentId,
                 FlowType = flowType,
                 SuppressPrint = suppressPrint
@@ -263,11 +263,11 @@ namespace Brarovo.Front.Api.WebKassaKzPlugin.Services.CashRegister
             {
                 if (IsSaleInOfflineQueue(dbContext, orderId.Value, prepaymentId, logger))
                 {
-                    var what = flowType == FiscalOperationFlowType.PrepaymentRefund
+                    var saleKind = flowType == FiscalOperationFlowType.PrepaymentRefund
                         ? "Предоплата"
                         : "Продажа";
                     throw new InvalidOperationException(
-                        $"{what} ещё в оффлайн-очереди: возврат будет доступен после её отправки в WebKassa.");
+                        $"{saleKind} ещё в оффлайн-очереди: возврат будет доступен после её отправки в WebKassa.");
                 }
 
                 throw new InvalidOperationException(
@@ -828,7 +828,7 @@ namespace Brarovo.Front.Api.WebKassaKzPlugin.Services.CashRegister
             if (logger != null)
             {
                 logger.Debug(
-                    $"ChequeMapper.BuildPrepaymentTicketModifier :: предоплата — скидка на весь чек | " +
+                    "ChequeMapper.BuildPrepaymentTicketModifier :: предоплата — скидка на весь чек | " +
                     $"Offset={offset} OrderTotal={orderTotal} Remainder={orderTotal - offset}");
             }
 

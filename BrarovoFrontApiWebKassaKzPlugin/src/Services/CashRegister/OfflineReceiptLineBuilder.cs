@@ -23,7 +23,7 @@ namespace Brarovo.Front.Api.WebKassaKzPlugin.Services.CashRegister
         /// <summary>
         /// ru-RU formatting: 1234.5 with "N2" prints "1 234,50", grouped by a non-breaking space.
         /// </summary>
-        private static readonly CultureInfo RuKz = CultureInfo.GetCultureInfo("ru-RU");
+        private static readonly CultureInfo RuCulture = CultureInfo.GetCultureInfo("ru-RU");
 
         /// <summary>
         /// Incomplete when ctx is null or a required field is blank. The unique number may come
@@ -128,12 +128,12 @@ namespace Brarovo.Front.Api.WebKassaKzPlugin.Services.CashRegister
                     if (!string.IsNullOrWhiteSpace(pos.Ntin))
                         add("   NTIN:" + pos.Ntin);
 
-                    var unitLabel = pos.UnitCode == 796 ? "дана/шт" : $"Код/Код {pos.UnitCode}";
-                    add("   " + pos.Count.ToString(RuKz) + " " + unitLabel + " x " + pos.Price.ToString("N2", RuKz));
+                    var unitLabel = pos.UnitCode == ChequeMapper.DefaultUnitCode ? "дана/шт" : $"Код/Код {pos.UnitCode}";
+                    add("   " + pos.Count.ToString(RuCulture) + " " + unitLabel + " x " + pos.Price.ToString("N2", RuCulture));
                     // Example: Count 2, Price 150, Discount 20, Markup 5 gives 2×150−20+5 = 285,
                     // printed as "285,00".
                     var lineCost = pos.Count * pos.Price - pos.Discount + pos.Markup;
-                    add("   Құны/Стоимость          " + lineCost.ToString("N2", RuKz));
+                    add("   Құны/Стоимость          " + lineCost.ToString("N2", RuCulture));
                     no++;
                 }
             }
@@ -141,7 +141,7 @@ namespace Brarovo.Front.Api.WebKassaKzPlugin.Services.CashRegister
             if (request?.TicketModifiers != null && request.TicketModifiers.Count > 0)
             {
                 foreach (var m in request.TicketModifiers)
-                    add(m.Text + " " + m.Sum.ToString("N2", RuKz));
+                    add(m.Text + " " + m.Sum.ToString("N2", RuCulture));
             }
 
             add("------------------------------------");
@@ -152,14 +152,14 @@ namespace Brarovo.Front.Api.WebKassaKzPlugin.Services.CashRegister
                 foreach (var pay in request.Payments.OrderBy(x => x.PaymentType))
                 {
                     var label = PaymentLabel(pay.PaymentType);
-                    add(label + " " + pay.Sum.ToString("N2", RuKz));
+                    add(label + " " + pay.Sum.ToString("N2", RuCulture));
                 }
             }
 
             // Uses the same per-line formula as the position loop, so the total matches the
             // printed costs. Ticket modifiers are not included, and no positions give 0.
             var grand = request?.Positions?.Sum(x => x.Count * x.Price - x.Discount + x.Markup) ?? 0m;
-            add("БАРЛЫҒЫ/ИТОГО:             " + grand.ToString("N2", RuKz), StyleBold);
+            add("БАРЛЫҒЫ/ИТОГО:             " + grand.ToString("N2", RuCulture), StyleBold);
 
             if (request?.Positions != null && request.Positions.Count > 0)
             {
@@ -175,12 +175,12 @@ namespace Brarovo.Front.Api.WebKassaKzPlugin.Services.CashRegister
                     if (vg.Key.TaxType != 0 && vg.Key.TaxPercent.HasValue)
                     {
                         add(string.Format("соның ішінде ҚҚС/в т.ч. НДС {0}%: ", vg.Key.TaxPercent.Value));
-                        add(vatSum.ToString("N2", RuKz) ?? "");
+                        add(vatSum.ToString("N2", RuCulture) ?? "");
                     }
                     else
                     {
                         add("соның ішінде ҚҚС/в т.ч. НДС (без налога): ");
-                        add(vatSum.ToString("N2", RuKz) ?? "");
+                        add(vatSum.ToString("N2", RuCulture) ?? "");
                     }
                 }
             }
@@ -203,10 +203,10 @@ namespace Brarovo.Front.Api.WebKassaKzPlugin.Services.CashRegister
             // A fiscal number is printed only if the reply's check number is non-blank, differs
             // from the external number and is not "ОЧЕРЕДЬ" in any case; otherwise the placeholder
             // line prints.
-            var hasFb = !string.IsNullOrWhiteSpace(cheque)
+            var hasFiscalNumber = !string.IsNullOrWhiteSpace(cheque)
                         && !string.Equals(cheque, extNo, StringComparison.Ordinal)
                         && !string.Equals(cheque, "ОЧЕРЕДЬ", StringComparison.OrdinalIgnoreCase);
-            if (hasFb)
+            if (hasFiscalNumber)
                 add("ФБ/ФП: " + cheque);
             else
                 add("ФБ/ФП: ОФД-ға жіберілгеннен кейін/после отправки в ОФД");
@@ -235,15 +235,15 @@ namespace Brarovo.Front.Api.WebKassaKzPlugin.Services.CashRegister
             add("Сыртқы нөмір/Внешний номер: " + extNo);
             add("Тексеру үшін чек ОФД-да тіркелгеннен кейін consumer сілтемесін пайдаланыңыз/для проверки используйте consumer после регистрации чека в ОФД.");
 
-            var isn = FirstNonEmpty(cache.IdentityNumber, "—");
-            add("            КСН/ИНК: " + isn + "           ");
+            var identityNumber = FirstNonEmpty(cache.IdentityNumber, "—");
+            add("            КСН/ИНК: " + identityNumber + "           ");
 
-            var kkm = FirstNonEmpty(cache.RegistrationNumber, "—");
+            var registrationNumber = FirstNonEmpty(cache.RegistrationNumber, "—");
             add("   МКК БКМ коды (КТН)/Код ККМ КГД   ");
-            add("         (РНМ): " + kkm + "        ");
+            add("         (РНМ): " + registrationNumber + "        ");
 
-            var zn = FirstNonEmpty(cache.UniqueNumber, cashBoxFallback, "—");
-            add("        КЗН/ЗНМ: " + zn + "        ");
+            var uniqueNumber = FirstNonEmpty(cache.UniqueNumber, cashBoxFallback, "—");
+            add("        КЗН/ЗНМ: " + uniqueNumber + "        ");
 
             add("             WEBKASSA.KZ            ");
 

@@ -302,7 +302,7 @@ namespace Brarovo.Front.Api.WebKassaKzPlugin.Services.CashRegister
                 return false;
             }
 
-            return request?.Positions?.Any(p => p.TaxType == 100 && p.TaxPercent != null && p.TaxPercent > 0) == true;
+            return request?.Positions?.Any(p => p.TaxType == ChequeMapper.TaxTypeVat && p.TaxPercent != null && p.TaxPercent > 0) == true;
         }
 
         private static IEnumerable<(int Percent, decimal Amount)> VatGroups(Models.Dto.CheckRequest request)
@@ -316,7 +316,7 @@ namespace Brarovo.Front.Api.WebKassaKzPlugin.Services.CashRegister
             // ascending percent order, and amounts are the requests' own Tax values, not
             // recalculated.
             foreach (var group in request.Positions
-                         .Where(p => p.TaxType == 100 && p.TaxPercent != null && p.TaxPercent > 0)
+                         .Where(p => p.TaxType == ChequeMapper.TaxTypeVat && p.TaxPercent != null && p.TaxPercent > 0)
                          .GroupBy(p => p.TaxPercent.Value)
                          .OrderBy(x => x.Key))
             {
@@ -386,7 +386,7 @@ namespace Brarovo.Front.Api.WebKassaKzPlugin.Services.CashRegister
         {
             // Code 796 prints the plain unit label; any other code is printed as a number after
             // the code label.
-            return unitCode == 796
+            return unitCode == ChequeMapper.DefaultUnitCode
                 ? label.Unit
                 : $"{label.UnitCode} {unitCode}";
         }

@@ -163,7 +163,7 @@ namespace Brarovo.Front.Api.WebKassaKzPlugin
             {
                 // HttpClient.Timeout covers the whole call, including every retry and its waits.
                 client.Timeout = TimeSpan.FromMinutes(10);
-                client.DefaultRequestHeaders.UserAgent.ParseAdd($"braratroAgent");
+                client.DefaultRequestHeaders.UserAgent.ParseAdd("braratroAgent");
                 client.DefaultRequestHeaders.Accept.Add(new MediaTypeWithQualityHeaderValue("application/json"));
                 client.BaseAddress = new Uri("https://devkkm.webkassa.kz");
             }).AddPolicyHandler(GetRetryPolicy());
@@ -274,9 +274,9 @@ namespace Brarovo.Front.Api.WebKassaKzPlugin
         {
             if (culture == null && uiCulture == null)
             {
-                var ht = PluginContext.Operations.GetHostTerminalSettings();
-                culture = ht.Culture;
-                uiCulture = ht.UICulture;
+                var hostTerminalSettings = PluginContext.Operations.GetHostTerminalSettings();
+                culture = hostTerminalSettings.Culture;
+                uiCulture = hostTerminalSettings.UICulture;
             }
 
             CultureInfo.CurrentCulture = culture;

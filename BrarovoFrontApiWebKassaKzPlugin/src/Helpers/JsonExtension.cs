@@ -20,10 +20,10 @@ public static class JsonExtension{
     /// Serialization errors are logged, and an empty string is returned instead.
     /// </summary>
     public static string ToJson(this object obj){
-        string str = string.Empty;
+        string json = string.Empty;
         try
         {
-            str = JsonConvert.SerializeObject(obj, SerializerSettings);
+            json = JsonConvert.SerializeObject(obj, SerializerSettings);
         }
         catch (Exception ex)
         {
@@ -33,18 +33,18 @@ public static class JsonExtension{
             else
                 PluginContext.Log.Error("ToJson :: " + ex.Message, ex);
         }
-        return str;
+        return json;
     }
 
     /// <summary>
     /// Returns null on malformed or null input, so callers must null-check.
     /// </summary>
-    public static T? FromJson<T>(this string str) where T : class
+    public static T? FromJson<T>(this string json) where T : class
     {
         T? result = default(T);
         try
         {
-            result = JsonConvert.DeserializeObject<T>(str);
+            result = JsonConvert.DeserializeObject<T>(json);
         }
         catch (Exception ex)
         {

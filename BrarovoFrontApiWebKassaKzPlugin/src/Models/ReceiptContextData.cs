@@ -156,19 +156,19 @@ namespace Brarovo.Front.Api.WebKassaKzPlugin.Models
                 ctx.TaxPayerIn = response.Organization.TaxPayerIn;
             }
 
-            var cb = response.Cashbox;
-            if (cb != null)
+            var cashbox = response.Cashbox;
+            if (cashbox != null)
             {
-                ctx.UniqueNumber = cb.UniqueNumber;
-                ctx.RegistrationNumber = cb.RegistrationNumber;
-                ctx.IdentityNumber = cb.IdentityNumber;
-                ctx.Address = cb.Address;
-                ctx.AddressKz = cb.AddressKz;
-                if (cb.Ofd != null)
+                ctx.UniqueNumber = cashbox.UniqueNumber;
+                ctx.RegistrationNumber = cashbox.RegistrationNumber;
+                ctx.IdentityNumber = cashbox.IdentityNumber;
+                ctx.Address = cashbox.Address;
+                ctx.AddressKz = cashbox.AddressKz;
+                if (cashbox.Ofd != null)
                 {
-                    ctx.OfdNameRu = cb.Ofd.Name;
-                    ctx.OfdNameKz = cb.Ofd.NameKz;
-                    ctx.OfdHost = cb.Ofd.Host;
+                    ctx.OfdNameRu = cashbox.Ofd.Name;
+                    ctx.OfdNameKz = cashbox.Ofd.NameKz;
+                    ctx.OfdHost = cashbox.Ofd.Host;
                 }
             }
 
@@ -186,58 +186,58 @@ namespace Brarovo.Front.Api.WebKassaKzPlugin.Models
             return ctx;
         }
 
-        public static ReceiptContextData FromXReport(ZXReportResponse x)
+        public static ReceiptContextData FromXReport(ZXReportResponse report)
         {
-            if (x == null)
+            if (report == null)
             {
                 return null;
             }
 
             var ctx = new ReceiptContextData
             {
-                TaxPayerName = x.TaxPayerName,
-                TaxPayerIn = x.TaxPayerIN,
-                IsVatPayer = x.TaxPayerVAT,
-                VatSeria = x.TaxPayerVATSeria,
-                VatNumber = x.TaxPayerVATNumber
+                TaxPayerName = report.TaxPayerName,
+                TaxPayerIn = report.TaxPayerIN,
+                IsVatPayer = report.TaxPayerVAT,
+                VatSeria = report.TaxPayerVATSeria,
+                VatNumber = report.TaxPayerVATNumber
             };
 
             // The line is built only for VAT payers with at least a series or a number; the
             // missing part becomes empty. Example: series "123", number null → "ҚҚС Сериясы/НДС
             // Серия 123 №". FromCheckResponse never sets this field, so merges from Check keep the
             // value taken from here.
-            if (x.TaxPayerVAT)
+            if (report.TaxPayerVAT)
             {
-                if (!string.IsNullOrWhiteSpace(x.TaxPayerVATSeria)
-                    || !string.IsNullOrWhiteSpace(x.TaxPayerVATNumber))
+                if (!string.IsNullOrWhiteSpace(report.TaxPayerVATSeria)
+                    || !string.IsNullOrWhiteSpace(report.TaxPayerVATNumber))
                 {
-                    var ser = x.TaxPayerVATSeria ?? string.Empty;
-                    var num = x.TaxPayerVATNumber ?? string.Empty;
-                    ctx.VatSeriesNumberLine = "ҚҚС Сериясы/НДС Серия " + ser
-                                              + " №" + num;
+                    var vatSeries = report.TaxPayerVATSeria ?? string.Empty;
+                    var vatNumber = report.TaxPayerVATNumber ?? string.Empty;
+                    ctx.VatSeriesNumberLine = "ҚҚС Сериясы/НДС Серия " + vatSeries
+                                              + " №" + vatNumber;
                 }
             }
 
             // These fill the same fields that FromCheckResponse takes from Cashbox. Address and
             // AddressKz are not set here, so they come only from Check.
-            ctx.UniqueNumber = x.CashboxSN;
-            ctx.RegistrationNumber = x.CashboxRN;
-            ctx.IdentityNumber = x.CashboxIN;
-            if (x.ShiftNumber > 0)
+            ctx.UniqueNumber = report.CashboxSN;
+            ctx.RegistrationNumber = report.CashboxRN;
+            ctx.IdentityNumber = report.CashboxIN;
+            if (report.ShiftNumber > 0)
             {
-                ctx.LastShiftNumber = x.ShiftNumber;
+                ctx.LastShiftNumber = report.ShiftNumber;
             }
 
-            if (!string.IsNullOrWhiteSpace(x.CashierName))
+            if (!string.IsNullOrWhiteSpace(report.CashierName))
             {
-                ctx.LastEmployeeName = x.CashierName;
+                ctx.LastEmployeeName = report.CashierName;
             }
 
-            if (x.Ofd != null)
+            if (report.Ofd != null)
             {
-                ctx.OfdNameRu = x.Ofd.Name;
-                ctx.OfdNameKz = x.Ofd.NameKz;
-                ctx.OfdHost = x.Ofd.Host;
+                ctx.OfdNameRu = report.Ofd.Name;
+                ctx.OfdNameKz = report.Ofd.NameKz;
+                ctx.OfdHost = report.Ofd.Host;
             }
 
             return ctx;

@@ -195,14 +195,14 @@ namespace Brarovo.Front.Api.WebKassaKzPlugin.Services.CashRegister
             if (unmatched.Count > 0)
             {
                 logger?.Warn(
-                    $"PrepaymentResolver.BuildFinalPlan :: нет записи о фискализации предоплаты | PrepaymentIds=" +
+                    "PrepaymentResolver.BuildFinalPlan :: нет записи о фискализации предоплаты | PrepaymentIds=" +
                     $"{string.Join(",", unmatched.Select(x => x.Id))}");
                 // Any live fiscal prepayment without a record aborts the whole plan. Partial
                 // deduction would let that prepayment be printed again on the closing receipt.
                 throw new InvalidOperationException(
-                    $"В учёте плагина WebKassa не найден чек предоплаты на сумму " +
+                    "В учёте плагина WebKassa не найден чек предоплаты на сумму " +
                     $"{unmatched.Sum(x => x.Sum)}. Закрытие заказа остановлено, чтобы не пробить предоплату повторно. " +
-                    $"Обратитесь в техподдержку.");
+                    "Обратитесь в техподдержку.");
             }
 
             IReadOnlyList<OrderPrepaymentSnapshot> nonFiscal =
@@ -262,33 +262,33 @@ namespace Brarovo.Front.Api.WebKassaKzPlugin.Services.CashRegister
                 {
                     // Расхождение с учётом допускается, только если позиции за вычетом
                     // предоплаты совпадают с суммой чека-основания.
-                    bool noAccountingBasisIndeterminate =
+                    bool canDeductBySourceSale =
                         fiscalPrepaymentSum >= 0m &&
                         (fiscal.Length != 0 || fiscalPrepaymentSum == 0m) &&
                         sourceSaleTotal.HasValue &&
                         Math.Abs(positionsTotal - fiscalPrepaymentSum - sourceSaleTotal.Value) <= SumTolerance;
-                    if (!noAccountingBasisIndeterminate)
+                    if (!canDeductBySourceSale)
                     {
                         logger?.Warn(
-                            $"PrepaymentResolver.BuildFinalRefundPlan :: предоплаты в учёте плагина не совпадают с задачей | " +
+                            "PrepaymentResolver.BuildFinalRefundPlan :: предоплаты в учёте плагина не совпадают с задачей | " +
                             $"TaskPrepaymentSum={taskPrepaymentSum} Fiscal={fiscalPrepaymentSum} AccountedFiscal={accountedFiscalSum} SourceSaleTotal={sourceSaleTotal}");
                         throw new InvalidOperationException(
                             $"Сумма предоплат в чеке возврата ({taskPrepaymentSum}) не совпадает с учётом плагина WebKassa " +
                             $"({accountedFiscalSum + additionalCashSum + additionalCardSum}). Возврат остановлен. Обратитесь в техподдержку.");
                     }
                     logger?.Warn(
-                        $"PrepaymentResolver.BuildFinalRefundPlan :: сумма фискальных предоплат в учёте отличается от задачи, вычет по основанию | " +
+                        "PrepaymentResolver.BuildFinalRefundPlan :: сумма фискальных предоплат в учёте отличается от задачи, вычет по основанию | " +
                         $"Fiscal={fiscalPrepaymentSum} AccountedFiscal={accountedFiscalSum} SourceSaleTotal={sourceSaleTotal}");
                 }
             }
 
             // Непокрытый оплатами остаток позиций считается нефискальной предоплатой,
             // только если оплаты совпадают с суммой чека-основания.
-            decimal fiscalAndAutoRefundedSum = paymentsTotal + additionalCashSum + additionalCardSum;
+            decimal paymentsAndAutoRefundedSum = paymentsTotal + additionalCashSum + additionalCardSum;
             // For example, positions 2000, fiscal part 700, payments 500 and auto-refunded 300
             // leave 500 uncovered. If the source sale total is 800, that 500 becomes the
             // non-fiscal prepayment.
-            decimal uncovered = positionsTotal - fiscalPrepaymentSum - fiscalAndAutoRefundedSum;
+            decimal uncovered = positionsTotal - fiscalPrepaymentSum - paymentsAndAutoRefundedSum;
             decimal nonFiscalPrepaymentSum = 0;
             // The margin is the same as SumTolerance, written as a literal. A negative or
             // near-zero remainder never produces a non-fiscal prepayment.
@@ -297,7 +297,7 @@ namespace Brarovo.Front.Api.WebKassaKzPlugin.Services.CashRegister
                 // The remainder is taken as non-fiscal only when payments plus auto-refunded sums
                 // equal the source sale total within 0.01. Otherwise it is only logged and nothing
                 // is deducted.
-                if (sourceSaleTotal.HasValue && Math.Abs(fiscalAndAutoRefundedSum - sourceSaleTotal.Value) <= SumTolerance)
+                if (sourceSaleTotal.HasValue && Math.Abs(paymentsAndAutoRefundedSum - sourceSaleTotal.Value) <= SumTolerance)
                 {
                     nonFiscalPrepaymentSum = uncovered;
                     logger?.Info(
@@ -306,8 +306,8 @@ namespace Brarovo.Front.Api.WebKassaKzPlugin.Services.CashRegister
                 else
                 {
                     logger?.Warn(
-                        $"PrepaymentResolver.BuildFinalRefundPlan :: позиции не покрыты оплатами и не совпадают с основанием | " +
-                        $"Uncovered={uncovered} Positions={positionsTotal} Payments={fiscalAndAutoRefundedSum} SourceSaleTotal={sourceSaleTotal}");
+                        "PrepaymentResolver.BuildFinalRefundPlan :: позиции не покрыты оплатами и не совпадают с основанием | " +
+                        $"Uncovered={uncovered} Positions={positionsTotal} Payments={paymentsAndAutoRefundedSum} SourceSaleTotal={sourceSaleTotal}");
                 }
             }
 

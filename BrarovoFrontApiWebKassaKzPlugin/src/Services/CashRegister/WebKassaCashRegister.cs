@@ -593,7 +593,7 @@ namespace Brarovo.Front.Api.WebKassaKzPlugin.Services.CashRegister
 			if (existingCoveringPrepayment is not null)
 			{
 				_logger.Info(
-					$"WebKassaCashRegister.DoFinalPayment :: заказ фискализирован чеком полной предоплаты, " +
+					"WebKassaCashRegister.DoFinalPayment :: заказ фискализирован чеком полной предоплаты, " +
 					$"нулевой чек не отправляется | OrderId={orderId} ExternalCheckNumber={existingCoveringPrepayment.ExternalCheckNumber} CheckNumber={coveringPrepaymentResponse.CheckNumber}");
 				// printReceipt is false, so the stored prepayment response is not printed again.
 				return CompleteCheque(chequeTask, context, request, coveringPrepaymentResponse, printReceipt: false);
@@ -721,7 +721,7 @@ namespace Brarovo.Front.Api.WebKassaKzPlugin.Services.CashRegister
 			if (response is null)
 			{
 				_logger.Warn(
-					$"WebKassaCashRegister.DoFinalPayment :: нет ответа WebKassa по чеку полной предоплаты, " +
+					"WebKassaCashRegister.DoFinalPayment :: нет ответа WebKassa по чеку полной предоплаты, " +
 					$"отправляется нулевой чек | ExternalCheckNumber={source.ExternalCheckNumber}");
 				return null;
 			}
@@ -1005,8 +1005,8 @@ namespace Brarovo.Front.Api.WebKassaKzPlugin.Services.CashRegister
 				return null;
 			}
 
-			var saleOrderId1 = saleOrderId ?? ChequeMapper.GetOrderId(chequeTask);
-			var hasOrderId = db is not null && saleOrderId1 is not null && saleOrderId1 != Guid.Empty;
+			var resolvedSaleOrderId = saleOrderId ?? ChequeMapper.GetOrderId(chequeTask);
+			var hasOrderId = db is not null && resolvedSaleOrderId is not null && resolvedSaleOrderId != Guid.Empty;
 			// With no recorded prepayment and no database or order id, the request is built
 			// without adjustments. With a recorded prepayment, the missing data is an error.
 			if (prepaymentFactSum <= 0m && !hasOrderId)
@@ -1019,27 +1019,27 @@ namespace Brarovo.Front.Api.WebKassaKzPlugin.Services.CashRegister
 				throw new DeviceException("Для возврата заказа с предоплатой требуется локальная БД и OrderId исходной продажи.");
 			}
 
-			var sourceSale = db.FindSourceSale(saleOrderId1.Value);
+			var sourceSale = db.FindSourceSale(resolvedSaleOrderId.Value);
 			// Without a recorded prepayment, a deduction applies only when the source sale was a
 			// -FINAL closing cheque.
 			if (prepaymentFactSum <= 0m && !ChequeMapper.IsFinalExternalCheckNumber(sourceSale?.ExternalCheckNumber))
 			{
 				_logger.Debug(
-					$"WebKassaCashRegister.DoFinalRefund :: основание не -FINAL, вычет предоплат не применяется | SaleOrderId={saleOrderId1} ExternalCheckNumber={sourceSale?.ExternalCheckNumber}");
+					$"WebKassaCashRegister.DoFinalRefund :: основание не -FINAL, вычет предоплат не применяется | SaleOrderId={resolvedSaleOrderId} ExternalCheckNumber={sourceSale?.ExternalCheckNumber}");
 				return null;
 			}
 
-			var details1 = db.GetUnrefundedPrepayments(saleOrderId1.Value) ?? [];
-			var autoRefunded = db.GetAutoRefundedPrepaymentsForFinalPayment(saleOrderId1.Value) ?? [];
+			var unrefundedPrepayments = db.GetUnrefundedPrepayments(resolvedSaleOrderId.Value) ?? [];
+			var autoRefunded = db.GetAutoRefundedPrepaymentsForFinalPayment(resolvedSaleOrderId.Value) ?? [];
 			// Full prepayment already refunded and no sale: the whole prepayment is offset, so the
 			// storno comes out at 0. Example: prepayment 7000, positions 7000, payments 0 give
 			// offset 7000 and total 0.
-			if (details1.Length == 0 && prepaymentFactSum > 0m && prepaymentFactSum == automaticPrepaymentSum
+			if (unrefundedPrepayments.Length == 0 && prepaymentFactSum > 0m && prepaymentFactSum == automaticPrepaymentSum
 				&& paymentsSum == 0m && sourceSale is null
-				&& db.GetRefundedCoveringPrepayment(saleOrderId1.Value) is not null)
+				&& db.GetRefundedCoveringPrepayment(resolvedSaleOrderId.Value) is not null)
 			{
 				_logger.Info(
-					$"WebKassaCashRegister.DoFinalRefund :: чек полной предоплаты уже возвращён, сторно на 0 ₸ | SaleOrderId={saleOrderId1} PrepaymentSum={prepaymentFactSum}");
+					$"WebKassaCashRegister.DoFinalRefund :: чек полной предоплаты уже возвращён, сторно на 0 ₸ | SaleOrderId={resolvedSaleOrderId} PrepaymentSum={prepaymentFactSum}");
 				return new ChequePaymentAdjustments
 				{
 					PrepaymentOffsetSum = prepaymentFactSum,
@@ -1049,13 +1049,13 @@ namespace Brarovo.Front.Api.WebKassaKzPlugin.Services.CashRegister
 
 			// The source total comes from the sale, or from the covering prepayment when there is
 			// no sale. It is read from the Data.Total path of the stored response.
-			var totalSource = sourceSale ?? db.FindCoveringPrepaymentSale(saleOrderId1.Value);
+			var totalSource = sourceSale ?? db.FindCoveringPrepaymentSale(resolvedSaleOrderId.Value);
 			var sourceTotal = ChequeMapper.TryReadDecimalFromResponseJson(totalSource?.ResponseJson, new[] { "Data", "Total" });
 
-			var plan = PrepaymentResolver.BuildFinalRefundPlan(prepaymentFactSum, details1, autoRefunded, automaticPrepaymentSum, paymentsSum, sourceTotal, _logger);
+			var plan = PrepaymentResolver.BuildFinalRefundPlan(prepaymentFactSum, unrefundedPrepayments, autoRefunded, automaticPrepaymentSum, paymentsSum, sourceTotal, _logger);
 
 			_logger.Trace(
-				$"WebKassaCashRegister.DoFinalRefund :: план возврата заказа рассчитан | SaleOrderId={saleOrderId1} Offset={plan.OffsetSum} NonFiscal={plan.NonFiscalPrepaymentSum} " +
+				$"WebKassaCashRegister.DoFinalRefund :: план возврата заказа рассчитан | SaleOrderId={resolvedSaleOrderId} Offset={plan.OffsetSum} NonFiscal={plan.NonFiscalPrepaymentSum} " +
 				$"Cash={plan.AdditionalCashSum} Card={plan.AdditionalCardSum} SourceSaleTotal={sourceTotal}");
 
 			return new ChequePaymentAdjustments
@@ -1216,8 +1216,8 @@ namespace Brarovo.Front.Api.WebKassaKzPlugin.Services.CashRegister
                 _cashboxSemaphore.Wait();
                 try
                 {
-                    var x = _httpClient.GetXReport();
-                    _httpClient.TryMergeReceiptContextFromXReport(x);
+                    var xReport = _httpClient.GetXReport();
+                    _httpClient.TryMergeReceiptContextFromXReport(xReport);
                 }
                 finally
                 {
@@ -1286,7 +1286,7 @@ namespace Brarovo.Front.Api.WebKassaKzPlugin.Services.CashRegister
 
 			// Формируем разметку XML для печати документа
 			XElement xml = new("doc");
-			_logger.Trace($"WebKassaCashRegister.DoCheque :: Подготовка к печати ...");
+			_logger.Trace("WebKassaCashRegister.DoCheque :: Подготовка к печати ...");
 
 			// Lines print in Order, and types other than 0–3 are dropped. Style 1 maps to f1 and
 			// any other style to f0. Types 1 and 3 both print as an image.
@@ -1348,7 +1348,7 @@ namespace Brarovo.Front.Api.WebKassaKzPlugin.Services.CashRegister
 
 			if (incomplete)
 			{
-				_logger.Warn($"WebKassaCashRegister.PrintCompactReceipt :: неполный кэш реквизитов, краткий чек напечатан с отметкой «НЕПОЛНЫЕ РЕКВИЗИТЫ».");
+				_logger.Warn("WebKassaCashRegister.PrintCompactReceipt :: неполный кэш реквизитов, краткий чек напечатан с отметкой «НЕПОЛНЫЕ РЕКВИЗИТЫ».");
 			}
 
 			ReceiptMarkupHelper.AddChequeTexts(document, chequeTask);
@@ -1366,9 +1366,9 @@ namespace Brarovo.Front.Api.WebKassaKzPlugin.Services.CashRegister
 
 			if (printer is not null)
 			{
-				_logger.Trace($"WebKassaCashRegister.DoCheque :: Идет печать ...");
+				_logger.Trace("WebKassaCashRegister.DoCheque :: Идет печать ...");
 				_pluginContext.Print(printer, new Brarovo.Front.Api.Data.Print.Document { Markup = document}, true);
-				_logger.Trace($"WebKassaCashRegister.DoCheque :: Печать выполнена.");
+				_logger.Trace("WebKassaCashRegister.DoCheque :: Печать выполнена.");
 			}
 		}
 
@@ -1869,13 +1869,13 @@ namespace Brarovo.Front.Api.WebKassaKzPlugin.Services.CashRegister
 
 		private Document BuildReportMarkup(ZXReportResponse result, ReportKind kind)
 		{
-			var codes = _wkSettings.ReportLanguage?.Values?
+			var reportLanguage = _wkSettings.ReportLanguage?.Values?
 				.FirstOrDefault(x => x.IsDefault)?.Name;
 
 			return new Document()
 			{
 				Markup = new XzReportBuilder()
-					.WithLanguage(string.IsNullOrWhiteSpace(codes) ? "ru-RU" : codes)
+					.WithLanguage(string.IsNullOrWhiteSpace(reportLanguage) ? "ru-RU" : reportLanguage)
 					.WithKind(kind)
 					.Build(result)
 			};
@@ -1913,8 +1913,8 @@ namespace Brarovo.Front.Api.WebKassaKzPlugin.Services.CashRegister
 				// Освежаем кэш реквизитов печати из X-отчёта; сбой не мешает открытию смены.
 				try
 				{
-					var open = _httpClient.GetXReport();
-					_httpClient.TryMergeReceiptContextFromXReport(open);
+					var xReport = _httpClient.GetXReport();
+					_httpClient.TryMergeReceiptContextFromXReport(xReport);
 				}
 				catch (Exception ex)
 				{

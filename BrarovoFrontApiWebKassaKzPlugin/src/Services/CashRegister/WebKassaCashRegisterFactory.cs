@@ -41,7 +41,7 @@ namespace Brarovo.Front.Api.WebKassaKzPlugin.Services.CashRegister
             // Every public static field of WebKassaKzPluginCashRegisterSettings becomes a default
             // setting through this cast. A public static field of any other type makes it throw
             // InvalidCastException, so such fields must stay non-public or non-static.
-            var result = new CashRegisterSettings
+            return new CashRegisterSettings
             {
                 FactoryCode = FactoryCode,
                 Description = Description,
@@ -85,8 +85,6 @@ namespace Brarovo.Front.Api.WebKassaKzPlugin.Services.CashRegister
                     new FiscalRegisterTaxItem("3", false, false, 0, "БЕЗ НДС")
                 }
             };
-
-            return result;
         }
 
         public ICashRegister Create(System.Guid deviceId, CashRegisterSettings settings)

@@ -114,13 +114,13 @@ namespace Brarovo.Front.Api.WebKassaKzPlugin.Services.CashRegister
             return doc;
         }
 
-        private static void AddNonNullable(XElement doc, ReceiptLabels label, NonNullableApiModel nn)
+        private static void AddNonNullable(XElement doc, ReceiptLabels label, NonNullableApiModel nonNullable)
         {
             // A null model passes null amounts for all four lines.
-            ReceiptMarkupHelper.AddPair(doc, label.Sales, Money(nn?.Sell, label));
-            ReceiptMarkupHelper.AddPair(doc, label.Purchases, Money(nn?.Buy, label));
-            ReceiptMarkupHelper.AddPair(doc, label.SalesReturns, Money(nn?.ReturnSell, label));
-            ReceiptMarkupHelper.AddPair(doc, label.PurchasesReturns, Money(nn?.ReturnBuy, label));
+            ReceiptMarkupHelper.AddPair(doc, label.Sales, Money(nonNullable?.Sell, label));
+            ReceiptMarkupHelper.AddPair(doc, label.Purchases, Money(nonNullable?.Buy, label));
+            ReceiptMarkupHelper.AddPair(doc, label.SalesReturns, Money(nonNullable?.ReturnSell, label));
+            ReceiptMarkupHelper.AddPair(doc, label.PurchasesReturns, Money(nonNullable?.ReturnBuy, label));
         }
 
         private static void AddOperations(XElement doc, ReceiptLabels label, OperationTypeSummaryApiModel op, string title)

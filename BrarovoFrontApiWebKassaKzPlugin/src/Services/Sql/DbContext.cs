@@ -31,22 +31,22 @@ namespace Brarovo.Front.Api.WebKassaKzPlugin.Services.Sql
         private readonly string _databasePath;
 
         /// <summary>
-        /// Гets the order table.
+        /// Gets the shift table.
         /// </summary>
-        public ITable<Shift> OrderTable => this.GetTable<Shift>();
+        public ITable<Shift> ShiftTable => this.GetTable<Shift>();
 
         /// <summary>
-        /// Гets the version table.
+        /// Gets the version table.
         /// </summary>
         public ITable<VersionDb> VersionTable => this.GetTable<VersionDb>();
 
         /// <summary>
-        /// Гets the connection data table.
+        /// Gets the connection data table.
         /// </summary>
         public ITable<ConnectionData> ConnectionDataTable => this.GetTable<ConnectionData>();
 
         /// <summary>
-        /// Гets the request cache table.
+        /// Gets the request cache table.
         /// </summary>
         public ITable<RequestCache> RequestCacheTable => this.GetTable<RequestCache>();
 
@@ -684,11 +684,11 @@ namespace Brarovo.Front.Api.WebKassaKzPlugin.Services.Sql
                     .Where(x => x.OrderId == orderId && x.PrepaymentId != null && !x.Refund);
                 // The rows are read into memory before filtering because Matches is a local
                 // function over in-memory sets and cannot be translated to SQL.
-                string[] Names(System.Linq.IQueryable<RequestCache> items) =>
+                string[] MatchingCorrelationIds(System.Linq.IQueryable<RequestCache> items) =>
                     items.Select(x => new { x.CorrelationId, x.PrepaymentId }).ToArray()
                         .Where(x => Matches(x.PrepaymentId)).Select(x => x.CorrelationId).ToArray();
-                var pending = Names(RequestCacheQueries.NotExpired(rows, now));
-                var lost = Names(RequestCacheQueries.Expired(rows, now));
+                var pending = MatchingCorrelationIds(RequestCacheQueries.NotExpired(rows, now));
+                var lost = MatchingCorrelationIds(RequestCacheQueries.Expired(rows, now));
                 // Чеки из очереди мёртвых писем считаются потерянными, а не ожидающими.
                 var dead = DeadLetterQueueTable
                     .Where(x => x.OrderId == orderId && x.PrepaymentId != null && !x.Refund)
@@ -712,7 +712,7 @@ namespace Brarovo.Front.Api.WebKassaKzPlugin.Services.Sql
             {
                 var now = DateTime.Now;
                 var rows = RequestCacheQueries.NotSent(RequestCacheTable)
-                    .Where(x => x.OrderId == orderId && x.FlowType == (int)FiscalOperationFlowType.FinalPayment);
+                    .Where(x => x.OrderId == orderId && x.FlowType == FiscalOperationFlowType.FinalPayment);
                 var pending = RequestCacheQueries.NotExpired(rows, now).Select(x => x.CorrelationId).ToArray();
                 var lost = RequestCacheQueries.Expired(rows, now).Select(x => x.CorrelationId).ToArray();
                 // Очередь мёртвых писем — чек продажи без предоплаты.
@@ -734,13 +734,13 @@ namespace Brarovo.Front.Api.WebKassaKzPlugin.Services.Sql
             return ExecuteDatabaseOperation(() =>
             {
                 _logger.Trace($"DbContext.GetAutoRefundedPrepaymentsForFinalPayment :: запрос | OrderId={orderId}");
-                var refundTransactions = PrepaymentFiscalOperationTable
+                var refundedPayments = PrepaymentFiscalOperationTable
                     .Where(x => x.OrderId == orderId && x.FlowType == FiscalOperationFlowType.PrepaymentPayment && x.IsRefund)
                     .OrderBy(x => x.CreatedDateTime)
                     .ToArray();
                 // Returning early skips the second query when no payment row is flagged as
                 // refunded.
-                if (refundTransactions.Length == 0)
+                if (refundedPayments.Length == 0)
                 {
                     _logger.Trace($"DbContext.GetAutoRefundedPrepaymentsForFinalPayment :: результат | OrderId={orderId} Count=0");
                     return Array.Empty<PrepaymentFiscalOperation>();
@@ -751,7 +751,7 @@ namespace Brarovo.Front.Api.WebKassaKzPlugin.Services.Sql
                 // payment "A17" is matched by a refund row numbered "a17-auto-refund". Payment
                 // rows with a blank number are never returned.
                 var autoRefundNumbers = new HashSet<string>(
-                    refundTransactions
+                    refundedPayments
                         .Where(x => !string.IsNullOrWhiteSpace(x.ExternalCheckNumber))
                         .Select(x => x.ExternalCheckNumber + "-auto-refund"),
                     StringComparer.OrdinalIgnoreCase);
@@ -764,7 +764,7 @@ namespace Brarovo.Front.Api.WebKassaKzPlugin.Services.Sql
                         .Select(x => x.ExternalCheckNumber),
                     StringComparer.OrdinalIgnoreCase);
 
-                var rows = refundTransactions
+                var rows = refundedPayments
                     .Where(x => !string.IsNullOrWhiteSpace(x.ExternalCheckNumber)
                                 && matchedAutoRefundNumbers.Contains(x.ExternalCheckNumber + "-auto-refund"))
                     .ToArray();
@@ -1033,7 +1033,7 @@ namespace Brarovo.Front.Api.WebKassaKzPlugin.Services.Sql
                     .Where(x => x.OrderId == orderId
                                 && !x.Refund
                                 && x.PrepaymentId == null
-                                && (x.FlowType == (int)FiscalOperationFlowType.FinalPayment || x.FlowType == null))
+                                && (x.FlowType == FiscalOperationFlowType.FinalPayment || x.FlowType == null))
                     .OrderByDescending(x => x.Id)
                     .FirstOrDefault();
             });

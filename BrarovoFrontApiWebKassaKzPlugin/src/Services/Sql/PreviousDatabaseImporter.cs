@@ -511,7 +511,7 @@ namespace Brarovo.Front.Api.WebKassaKzPlugin.Services.Sql
             catch (Exception ex)
             {
                 _logger?.Warn(
-                    $"ImportFromPreviousDatabases :: не записан журнал ошибки | " +
+                    "ImportFromPreviousDatabases :: не записан журнал ошибки | " +
                     $"Source={path} Message={ex.Message}",
                     null);
             }
